@@ -8,7 +8,7 @@ namespace LanmeDex.SuperbotMini.BiSaiBan {
         /// The path is built from the application base directory, not the working directory, so
         /// starting from a shortcut elsewhere still finds log4net.config.
         /// </summary>
-        private static readonly string LOG_CONFIG_PATH = AppDomain.CurrentDomain.BaseDirectory + @"log4net.config";
+        private static readonly string LOG_CONFIG_PATH = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log4net.config");
         private static readonly ILog loginfo = LogManager.GetLogger("loginfo");
 
         public static void Add(string info) {

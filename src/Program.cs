@@ -19,7 +19,9 @@ namespace LanmeDex.SuperbotMini.BiSaiBan {
             Logger.SetLog4NetConfiguration();
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new FormMain());
+            var formMain = new FormMain();
+            // loadConfig closes, and so disposes, the form when version.json can't be read.
+            if (!formMain.IsDisposed) Application.Run(formMain);
             // Keeps the mutex reachable until the form closes. Otherwise it could be collected
             // early and a second copy would be allowed to start.
             GC.KeepAlive(_mutex);
