@@ -54,12 +54,8 @@ def erase_flash(args):
 
 def write_flash(args):
     match = re.fullmatch(r"(\d+)(KB|MB)", args.flash_size, re.IGNORECASE)
-    if not match:
-        fatal(f"Unknown flash size {args.flash_size}")
     size = int(match.group(1)) * SIZE_UNITS[match.group(2).upper()]
     pairs = args.addr_filename
-    if not pairs or len(pairs) % 2:
-        fatal("Values to write_flash come in pairs of address and file")
     files = [(int(pairs[i], 0), pairs[i + 1]) for i in range(0, len(pairs), 2)]
     image = connect(args.port)
     flash = read_flash(image, size)
