@@ -111,7 +111,7 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
                     lblCompletedFiles.Text = $"{completedFiles} 已完成";
                     updateTotalProgress();
                 }
-                catch (OperationCanceledException)
+                catch (OperationCanceledException) when (cancelRequested)
                 {
                     lblStatus.Text = "下载已取消";
                     return;
@@ -119,8 +119,6 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
                 catch (Exception ex)
                 {
                     lblStatus.Text = $"下载出错: {ex.Message}";
-                    completedFiles++;
-                    lblCompletedFiles.Text = $"{completedFiles} 已完成";
                 }
             }
         }
@@ -351,14 +349,21 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
                     var com = ports.Dequeue();
                     var thread = new Thread(new ThreadStart(delegate ()
                     {
-                        while (conns.Count() >= _maxBurningLimit) ;
-                        conns.Add(com);
+                        lock (conns)
+                        {
+                            while (conns.Count() >= _maxBurningLimit) Monitor.Wait(conns);
+                            conns.Add(com);
+                        }
                         var log = $"准备写入{com}";
                         BeginInvoke(new dlg_addLog(addLog), log);
                         var debuglog = string.Empty;
                         burnEsptool(workdir, pythonPath, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "esptool", "esptool.py"), board, com, baudrate, isEraseFlash, isBurn, flashmode, flashfrequency, flashsize, bins, keywordError, keywordSuccess, logbasepath, ref debuglog, maxRetryCount);
 
-                        conns.RemoveAll(i => i.Equals(com));
+                        lock (conns)
+                        {
+                            conns.RemoveAll(i => i.Equals(com));
+                            Monitor.PulseAll(conns);
+                        }
                         if (threads.Count(t => t.IsAlive).Equals(1))
                         {
                             BeginInvoke(new dlg_setProcessing(setProcessing), false);
@@ -480,6 +485,7 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
         public bool runCommand(string dir, string fileName, List<string> arguments, string keyword_error, string keyword_success, ref string output, ref string debuglog)
         {
             var ret = false;
+            Process p = null;
 
             try
             {
@@ -492,11 +498,15 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
                 processInfo.RedirectStandardError = true;
                 processInfo.RedirectStandardOutput = true;
                 var sb = new StringBuilder();
-                Process p = Process.Start(processInfo);
+                p = Process.Start(processInfo);
                 p.OutputDataReceived += new DataReceivedEventHandler((s, e) => {
-                    sb.AppendLine(e.Data);
+                    lock (sb) sb.AppendLine(e.Data);
+                });
+                p.ErrorDataReceived += new DataReceivedEventHandler((s, e) => {
+                    lock (sb) sb.AppendLine(e.Data);
                 });
                 p.BeginOutputReadLine();
+                p.BeginErrorReadLine();
                 p.WaitForExit();
                 output += sb.ToString();
 
@@ -508,10 +518,18 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
                     }
                 }
             }
+            catch (ThreadAbortException)
+            {
+                if (p != null && !p.HasExited) p.Kill();
+            }
             catch (Exception ex)
             {
                 debuglog = ex.Message;
                 return ret;
+            }
+            finally
+            {
+                p?.Dispose();
             }
             return ret;
         }
@@ -589,7 +607,7 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
         private async void btnDownload_Click(object sender, EventArgs e)
         {
             await retrieveConfigAsync(config.SyncPath);
-            if (isDownloading) return;
+            if (isDownloading || IsDisposed) return;
             var urls = config.Details.Select(d => d.DownloadPath).ToArray();
             isDownloading = true;
             cancelRequested = false;
@@ -612,6 +630,7 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
             isDownloading = false;
             btnDownload.Enabled = true;
             btnCancel.Enabled = false;
+            toolStripToolbar.Enabled = false;
             if (cancelRequested)
             {
                 lblStatus.Text = "下载已取消";

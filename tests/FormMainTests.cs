@@ -133,9 +133,11 @@ namespace LanmeDex.SuperbotMini.BiSaiBan.Tests
 
         private static void download(Form form)
         {
+            // 下载 is disabled as the download starts, and enabled again at its end.
+            var changes = 0;
+            control<Button>(form, "btnDownload").EnabledChanged += (s, e) => changes++;
             control<Button>(form, "btnDownload").PerformClick();
-            // The file count is set as 下载 is disabled, and 下载 is enabled again at the end.
-            waitFor(() => control<Label>(form, "lblTotalFiles").Text != "0 个文件" && control<Button>(form, "btnDownload").Enabled);
+            waitFor(() => changes == 2);
         }
 
         private void burn(Form form)
@@ -198,8 +200,18 @@ namespace LanmeDex.SuperbotMini.BiSaiBan.Tests
         [Fact]
         public void DownloadWithAFileMissingOnTheServerLeavesTheToolbarDisabled()
         {
-            withFileChanged(Path.Combine(server.Folder, "partitions.bin"), null, () => runProgram(form =>
+            var served = Path.Combine(server.Folder, "partitions.bin");
+            var original = File.ReadAllBytes(served);
+            withFileChanged(served, null, () => runProgram(form =>
             {
+                download(form);
+                Assert.Equal("2 已完成", control<Label>(form, "lblCompletedFiles").Text);
+                Assert.False(control<ToolStrip>(form, "toolStripToolbar").Enabled);
+                // Once all have arrived, a download that fails at a file disables the toolbar again.
+                File.WriteAllBytes(served, original);
+                download(form);
+                Assert.True(control<ToolStrip>(form, "toolStripToolbar").Enabled);
+                control<Label>(form, "lblCurrentFile").TextChanged += (s, e) => { if (control<Label>(form, "lblCurrentFile").Text == "partitions.bin") File.Delete(served); };
                 download(form);
                 Assert.Equal("2 已完成", control<Label>(form, "lblCompletedFiles").Text);
                 Assert.False(control<ToolStrip>(form, "toolStripToolbar").Enabled);
@@ -211,7 +223,8 @@ namespace LanmeDex.SuperbotMini.BiSaiBan.Tests
         {
             runProgram(form =>
             {
-                // 取消 is clicked as the first file starts to arrive.
+                download(form);
+                // 取消 is clicked as the first file of a second download starts to arrive.
                 control<Label>(form, "lblCurrentFile").TextChanged += (s, e) => control<Button>(form, "btnCancel").PerformClick();
                 download(form);
                 Assert.Equal("下载已取消", control<Label>(form, "lblStatus").Text);
@@ -241,6 +254,8 @@ namespace LanmeDex.SuperbotMini.BiSaiBan.Tests
                 reader.BaseStream.Seek(logStart, SeekOrigin.Begin);
                 fileLog = reader.ReadToEnd();
             }
+            // One board at a time: each is ready only after the one before it is written.
+            Assert.Equal(new[] { true, false, true, false }, windowLog.Split('\n').Where(l => l.Contains("准备写入") || l.Contains("执行写入固件成功")).Select(l => l.Contains("准备写入")));
             foreach (var com in new[] { "COM3", "COM4" })
             {
                 var expected = Enumerable.Repeat((byte)0xFF, 4 * 1024 * 1024).ToArray();
@@ -298,6 +313,8 @@ namespace LanmeDex.SuperbotMini.BiSaiBan.Tests
         [Fact]
         public void StopEndsTheBurnAndEnablesStart()
         {
+            var boards = Path.Combine(ProgramFolder, "boards");
+            if (Directory.Exists(boards)) Directory.Delete(boards, true);
             runProgram(form =>
             {
                 download(form);
@@ -312,6 +329,8 @@ namespace LanmeDex.SuperbotMini.BiSaiBan.Tests
                 waitFor(() => DateTime.Now > until);
                 Assert.DoesNotContain("执行写入固件成功", log(form));
             });
+            // esptool is stopped too: the erased flash is left as it was.
+            Assert.All(Directory.GetFiles(boards), board => Assert.True(File.ReadAllBytes(board).All(b => b == 0xFF)));
             Assert.Empty(alerts);
         }
     }
