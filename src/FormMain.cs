@@ -394,30 +394,30 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
                 arguments.Add("--before=default_reset");
                 arguments.Add("erase_flash");
                 var data = string.Empty;
-                var infomation = string.Empty;
-                var worked = true;
+                var information = string.Empty;
+                var keepTrying = true;
                 var attempts = 1u;
-                while (worked)
+                while (keepTrying)
                 {
                     if (attempts > maxRetryCount) return false;
-                    var estimatedTime = "0";
+                    var elapsedSeconds = "0";
                     var startTime = DateTime.Now;
                     var message = $"第{attempts.ToString()}次尝试对{com}执行{step}";
                     Logger.Add(message);
                     BeginInvoke(new dlg_addLog(addLog), message);
 
-                    if (runCommand(workdir, python, arguments, keywordError, keywordSuccess, ref data, ref infomation))
+                    if (runCommand(workdir, python, arguments, keywordError, keywordSuccess, ref data, ref information))
                     {
-                        worked = false;
-                        estimatedTime = Math.Round((DateTime.Now - startTime).TotalSeconds).ToString();
-                        message = $"第{attempts.ToString()}次对{com}执行{step}成功，用时{estimatedTime}秒";
+                        keepTrying = false;
+                        elapsedSeconds = Math.Round((DateTime.Now - startTime).TotalSeconds).ToString();
+                        message = $"第{attempts.ToString()}次对{com}执行{step}成功，用时{elapsedSeconds}秒";
                         Logger.Add(message);
                         BeginInvoke(new dlg_addLog(addLog), message);
                     }
                     else
                     {
-                        estimatedTime = Math.Round((DateTime.Now - startTime).TotalSeconds).ToString();
-                        message = $"第{attempts.ToString()}次对{com}执行{step}失败，用时{estimatedTime}秒\r\n{infomation}";
+                        elapsedSeconds = Math.Round((DateTime.Now - startTime).TotalSeconds).ToString();
+                        message = $"第{attempts.ToString()}次对{com}执行{step}失败，用时{elapsedSeconds}秒\r\n{information}";
                         Logger.Add(message);
                         BeginInvoke(new dlg_addLog(addLog), message);
                     }
@@ -448,30 +448,30 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
                 }
 
                 var data = string.Empty;
-                var infomation = string.Empty;
-                var worked = true;
+                var information = string.Empty;
+                var keepTrying = true;
                 var attempts = 1u;
-                while (worked)
+                while (keepTrying)
                 {
                     if (attempts > maxRetryCount) return false;
-                    var estimatedTime = "0";
+                    var elapsedSeconds = "0";
                     var startTime = DateTime.Now;
                     var message = $"第{attempts.ToString()}次尝试对{com}执行{step}";
                     Logger.Add(message);
                     BeginInvoke(new dlg_addLog(addLog), message);
 
-                    if (runCommand(workdir, python, arguments, keywordError, keywordSuccess, ref data, ref infomation))
+                    if (runCommand(workdir, python, arguments, keywordError, keywordSuccess, ref data, ref information))
                     {
-                        worked = false;
-                        estimatedTime = Math.Round((DateTime.Now - startTime).TotalSeconds).ToString();
-                        message = $"第{attempts.ToString()}次对{com}执行{step}成功，用时{estimatedTime}秒";
+                        keepTrying = false;
+                        elapsedSeconds = Math.Round((DateTime.Now - startTime).TotalSeconds).ToString();
+                        message = $"第{attempts.ToString()}次对{com}执行{step}成功，用时{elapsedSeconds}秒";
                         Logger.Add(message);
                         BeginInvoke(new dlg_addLog(addLog), message);
                     }
                     else
                     {
-                        estimatedTime = Math.Round((DateTime.Now - startTime).TotalSeconds).ToString();
-                        message = $"第{attempts.ToString()}次对{com}执行{step}失败，用时{estimatedTime}秒\r\n{infomation}";
+                        elapsedSeconds = Math.Round((DateTime.Now - startTime).TotalSeconds).ToString();
+                        message = $"第{attempts.ToString()}次对{com}执行{step}失败，用时{elapsedSeconds}秒\r\n{information}";
                         Logger.Add(message);
                         BeginInvoke(new dlg_addLog(addLog), message);
                     }
