@@ -340,7 +340,7 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
             var keywordError = ConfigurationManager.AppSettings["keyword_error"].ToString();
             var keywordSuccess = ConfigurationManager.AppSettings["keyword_success"].ToString();
             var logbasepath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log");
-            var _maxBurningLimit = 1;
+            var maxBurningLimit = 1;
             var conns = new List<string>();
             while (true)
             {
@@ -351,7 +351,7 @@ namespace LanmeDex.SuperbotMini.BiSaiBan
                     {
                         lock (conns)
                         {
-                            while (conns.Count() >= _maxBurningLimit) Monitor.Wait(conns);
+                            while (conns.Count() >= maxBurningLimit) Monitor.Wait(conns);
                             conns.Add(com);
                         }
                         var log = $"准备写入{com}";
